@@ -1,0 +1,14 @@
+namespace BranoTec
+{
+    class Errors
+    {
+    }
+
+    public enum ErrorCondition
+    {
+        None,
+        NoAdapter,
+        AdapterError,
+        NoDevices
+    }
+}
