@@ -172,8 +172,8 @@ namespace BranoTec
             List<string> TempSensorROMs = new List<string>();
             if (adapter != null) {
                 try {
-                    // Searching happens at regular speed, and every family is targeted, so the
-                    // returned list holds all device ROMs, not just temperature sensors.
+                    // Searching happens at regular speed, and every family is targeted; only the
+                    // supported temperature sensors are kept.
                     adapter.Speed = DalSemi.OneWire.Adapter.OWSpeed.SPEED_REGULAR;
                     adapter.TargetAllFamilies();
                     byte[] CurrentROM = new byte[8];
@@ -181,7 +181,8 @@ namespace BranoTec
                         do {
                             // The ROM is stored as space-separated hex, in the order the bytes
                             // were received.
-                            TempSensorROMs.Add(Util.ToHex(CurrentROM, 0, 8));
+                            string ROM = Util.ToHex(CurrentROM, 0, 8);
+                            if (OneWireDevices.GetTypeFromROM(ROM) != DeviceType.Unknown) { TempSensorROMs.Add(ROM); }
                         } while (adapter.GetNextDevice(CurrentROM, 0));
                     }
                 }
