@@ -64,7 +64,7 @@ namespace TempMonViewer
             SensorBinding.DataSource = Sensors.Data;
             Grid.DataSource = SensorBinding;
             // A ticked box counts at once, not when the cell is left
-            Grid.CurrentCellDirtyStateChanged += (s, e) => Grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            Grid.CellContentClick += (s, e) => { if (Grid.CurrentCell is DataGridViewCheckBoxCell) { Grid.EndEdit(); } };
             Grid.CellValueChanged += (s, e) => DrawChart();
 
             Panel PeriodPanel = new Panel { Dock = DockStyle.Top, Height = 30 };
