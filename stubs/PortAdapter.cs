@@ -1,7 +1,8 @@
 // Stand-in for the Dallas 1-Wire API for .NET and for the adapter with its probes (see README.md).
 // The port name is the path of a text file that describes the bus: one device a line, its ROM as
 // 16 hex digits (family code first, spaces allowed), then the temperature in °C, then for families
-// 28 and 22 optionally the resolution in bits (9 to 12, default 12). Lines starting with # are comments.
+// 28 and 22 optionally the resolution in bits (9 to 12, default 12), then optionally the word noisy.
+// Lines starting with # are comments.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,6 +44,8 @@ namespace DalSemi.OneWire.Adapter
             public byte[] ROM = new byte[8];
             public double Temperature;
             public int Resolution = 12;
+            // Noise on the line flips the lowest bit of every scratchpad byte that the probe sends
+            public bool Noisy;
             public string Key { get { return BitConverter.ToString(ROM); } }
             public bool IsProbe { get { return ROM[0] == 0x10 || ROM[0] == 0x22 || ROM[0] == 0x28; } }
         }
@@ -139,7 +142,7 @@ namespace DalSemi.OneWire.Adapter
                 // Read Scratchpad: every selected probe drives the bus, and a low bit from any of
                 // them wins.
                 foreach (Device D in Selected.FindAll(D => D.IsProbe)) {
-                    Sent &= (Index < 9) ? ScratchPadOf(D)[Index] : (byte)0xFF;
+                    Sent &= (Index < 9) ? (byte)(ScratchPadOf(D)[Index] ^ (D.Noisy ? 1 : 0)) : (byte)0xFF;
                 }
             }
             else if (Command == 0x4E && Index < 3) {
@@ -214,8 +217,10 @@ namespace DalSemi.OneWire.Adapter
                 while (Hex.Length < 16) { Hex += Words[Word++]; }
                 Device D = new Device();
                 for (int i = 0; i < 8; i++) { D.ROM[i] = System.Convert.ToByte(Hex.Substring(2 * i, 2), 16); }
-                if (Word < Words.Length) { D.Temperature = double.Parse(Words[Word++], CultureInfo.InvariantCulture); }
-                if (Word < Words.Length) { D.Resolution = int.Parse(Words[Word]); }
+                D.Noisy = Words[Words.Length - 1] == "noisy";
+                int Count = Words.Length - (D.Noisy ? 1 : 0);
+                if (Word < Count) { D.Temperature = double.Parse(Words[Word++], CultureInfo.InvariantCulture); }
+                if (Word < Count) { D.Resolution = int.Parse(Words[Word]); }
                 Bus.Add(D);
             }
             return Bus;

@@ -131,6 +131,15 @@ namespace Tests
 
             File.WriteAllText(Port, "10 45 B2 8F 01 08 00 37 30.1\n");
             Assert.Equal(30.125f, Manager.TempConversionSingleDevice("10 45 B2 8F 01 08 00 37").TempReading());
+
+            // A read garbled on the line fails its CRC and writes nothing back: Th and Tl stay 75 and 70
+            Port = WriteBus("28 3A 91 5C 06 00 00 5D 21.625 9 noisy\n");
+            Manager.InitAdapter("DS9097U", Port, DeviceResolution.Resolution12bit);
+            Assert.False(Manager.ReadTempFromDevice("28 3A 91 5C 06 00 00 5D").IsValid());
+            File.WriteAllText(Port, "28 3A 91 5C 06 00 00 5D 21.625 9\n");
+            OWTempMeasurement Clean = Manager.ReadTempFromDevice("28 3A 91 5C 06 00 00 5D");
+            Assert.True(Clean.IsValid());
+            Assert.Equal(new byte[] { 75, 70 }, new[] { Clean.DeviceScratchPad[2], Clean.DeviceScratchPad[3] });
         }
 
         [Fact]

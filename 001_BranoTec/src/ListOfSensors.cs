@@ -187,14 +187,14 @@ namespace BranoTec
         /// <param name="ROM">ROM</param>
         public TempSensor GetOrCreateSensorByROM(string ROM)
         {
-            // Try to get
-            TempSensor Sensor = GetSensorByROM(ROM);
-            // The lookup and the add below take the lock separately, so two threads can both
-            // create the same ROM.
-            if (Sensor != null) { return Sensor; }
-
-            // New
+            // The lookup and the add share one lock, so two threads cannot both create the same
+            // ROM.
             lock (SensorsLockingObject) {
+                // Try to get
+                TempSensor Sensor = GetSensorByROM(ROM);
+                if (Sensor != null) { return Sensor; }
+
+                // New
                 TempSensor NewSensor = new TempSensor(ROM);
                 Sensors.Add(NewSensor);
                 return NewSensor;

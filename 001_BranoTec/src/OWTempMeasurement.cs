@@ -114,9 +114,9 @@ namespace BranoTec
         /// <returns>Logfile line, comma delimited</returns>
         public string ToLogFileString(DateTime StartTime)
         {
-            // The first column is the start time; the measurement's own time is split into the
-            // date and time columns.
-            return StartTime.ToString("yyyy-MM-dd HH:mm:ss.f") + "," +
+            // The first column is the measurement's stamp, which is also split into the date and
+            // time columns.
+            return Stamp.ToString("yyyy-MM-dd HH:mm:ss.f") + "," +
                 Stamp.ToString("yyyy-MM-dd") + "," +
                 Stamp.ToString("HH:mm:ss.f") + "," +
                 (Stamp - StartTime).TotalSeconds.ToString("F1") + "," +
@@ -162,9 +162,8 @@ namespace BranoTec
         private static string ToHex(byte[] buff, int off, int len)
         {
             StringBuilder sb = new StringBuilder(buff.Length * 3);
-            sb.Append(buff[off].ToString("X2"));
-            for (int i = 1; i < len; i++) {
-                sb.Append(' ');
+            for (int i = 0; i < len; i++) {
+                if (i > 0) { sb.Append(' '); }
                 sb.Append(buff[off + i].ToString("X2"));
             }
             return sb.ToString();

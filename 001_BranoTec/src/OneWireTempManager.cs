@@ -435,15 +435,15 @@ namespace BranoTec
             byte[] RAM = ReadData(9);     // ScratchPad has 9 bytes
             OWTempMeasurement NewMeasurement = new OWTempMeasurement(ROM, RAM);
 
-            // Resolution is fixed with the scratchpad just read, even when that read failed its
-            // CRC.
-            if (OneWireDevices.IsDS18B20(ROM)) {
+            // Resolution is fixed with the scratchpad just read, only when that read passed its
+            // CRC, so bytes garbled on the bus are never written back.
+            if (NewMeasurement.IsValid() && OneWireDevices.IsDS18B20(ROM)) {
                 // Check resolution, update if needed
                 if (DS18B20.GetResolutionFromScratchPad(RAM) != DesiredResolution) {
                     SetResolution(ROM, RAM, DesiredResolution);
                 }
             }
-            if (OneWireDevices.IsDS1822(ROM)) {
+            if (NewMeasurement.IsValid() && OneWireDevices.IsDS1822(ROM)) {
                 // Check resolution, update if needed
                 if (DS1822.GetResolutionFromScratchPad(RAM) != DesiredResolution) {
                     SetResolution(ROM, RAM, DesiredResolution);

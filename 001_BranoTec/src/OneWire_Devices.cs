@@ -8,9 +8,8 @@ namespace BranoTec
             // The capacity is sized from the whole buffer, not from len, and only affects
             // allocation.
             System.Text.StringBuilder sb = new System.Text.StringBuilder(buff.Length * 3);
-            sb.Append(buff[off].ToString("X2"));
-            for (int i = 1; i < len; i++) {
-                sb.Append(' ');
+            for (int i = 0; i < len; i++) {
+                if (i > 0) { sb.Append(' '); }
                 sb.Append(buff[off + i].ToString("X2"));
             }
             return sb.ToString();

@@ -19,9 +19,9 @@ namespace BranoTec
 
             try {
                 using (FileStream SettingsFile = new FileStream(Filename, FileMode.Open)) {
-                    // FromTypes creates a new serializer assembly on every call, and nothing
-                    // caches it.
-                    XmlSerializer Serializer = XmlSerializer.FromTypes(new[] { typeof(TempSensorList) })[0];
+                    // The framework caches the serializer built for a type, so repeated loads and
+                    // saves do not each make a new assembly.
+                    XmlSerializer Serializer = new XmlSerializer(typeof(TempSensorList));
                     // DTDs are refused and no resolver is set, so the settings file cannot pull in
                     // outside entities.
                     XmlReaderSettings ReaderSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
@@ -40,7 +40,7 @@ namespace BranoTec
         public static bool SaveSettings(string Filename, TempSensorList Sensors)
         {
             try {
-                XmlSerializer Serializer = XmlSerializer.FromTypes(new[] { typeof(TempSensorList) })[0];
+                XmlSerializer Serializer = new XmlSerializer(typeof(TempSensorList));
                 // FileMode.Create truncates the file before writing, so a failure partway through
                 // leaves a partial file.
                 using (FileStream SettingsFile = new FileStream(Filename, FileMode.Create)) {

@@ -49,7 +49,7 @@ namespace TempMonViewer
             try
             {
                 // writing file...
-                XmlSerializer serializer = XmlSerializer.FromTypes(new[] { typeof(TempMonViewerSettings) })[0];
+                XmlSerializer serializer = new XmlSerializer(typeof(TempMonViewerSettings));
 
                 // FileMode.Create truncates an existing file, so a failure while serialising can
                 // leave it partly written.
@@ -84,7 +84,7 @@ namespace TempMonViewer
                     //opening file...
                     using (FileStream fileStream = new FileStream(SettingsFilename, FileMode.Open))
                     {
-                        XmlSerializer serializer = XmlSerializer.FromTypes(new[] { typeof(TempMonViewerSettings) })[0];
+                        XmlSerializer serializer = new XmlSerializer(typeof(TempMonViewerSettings));
                         // On a deserialise failure Settings keeps its previous object, and the
                         // error text is returned.
                         Settings = (TempMonViewerSettings)serializer.Deserialize(fileStream);
