@@ -92,7 +92,13 @@ namespace TempMonViewer
             PeriodBox.SelectedIndex = TempMonViewerSettingsManager.Settings.LastUsedChartDurationIndex;
 
             ReportTimer.Interval = (int)(TempMonViewerSettingsManager.Settings.ReportingInterval_s * 1000);
-            ReportTimer.Tick += (s, e) => { Sensors.CollateAndLog(); RefreshView(); };
+            ReportTimer.Tick += (s, e) =>
+            {
+                Sensors.CollateAndLog();
+                // A failed log write shows in the title, so that nobody takes it for logging
+                Text = (Sensors.LogError == "") ? "TempMonViewer" : "TempMonViewer - logging failed: " + Sensors.LogError;
+                RefreshView();
+            };
             ReportTimer.Start();
 
             if (TempMonViewerSettingsManager.Settings.StartMinimised)

@@ -309,6 +309,10 @@ namespace TempMonViewer
         /// Raw readings per ROM, already in display units, held until CollateAndLog averages them.
         /// </summary>
         private Dictionary<String, List<Double>> Collator = new Dictionary<String, List<Double>>();
+        /// <summary>
+        /// Why a log write failed in the last interval, or "" when none did.
+        /// </summary>
+        public String LogError = "";
 
         public Boolean AnyData()
         {
@@ -558,6 +562,7 @@ namespace TempMonViewer
 
                 // One timestamp is shared by all sensors in this interval so their rows line up.
                 DateTime Now = DateTime.Now;
+                LogError = "";
 
                 foreach (KeyValuePair<String, List<Double>> i in Collator)
                 {
@@ -607,8 +612,9 @@ namespace TempMonViewer
                             File.AppendAllText(Filename, Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "," + TimeFromStart.ToString("F0", CultureInfo.InvariantCulture) + "," + Temperature.ToString("F3", CultureInfo.InvariantCulture) + "," +  TempMonViewerSettingsManager.Settings.GetCurrentUnitsString() + Environment.NewLine, Encoding.UTF8);
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            LogError = ex.Message;
                         }
                     }
                 }
