@@ -41,8 +41,8 @@ namespace TempMonViewer
             // Skipped for an empty list so Max and Min don't throw.
             if (Values.Count > 0)
             {
-                Average = (double)Stats.getAverage(Values);
-                StDev = (double)Stats.getStandardDeviation(Values);
+                Average = Stats.getAverage(Values);
+                StDev = Stats.getStandardDeviation(Values);
                 Max = Values.Max();
                 Min = Values.Min();
             }
