@@ -44,7 +44,7 @@ namespace TempMonViewer
         public TimeSpan StatsTimePeriod = TimeSpan.FromSeconds(120);
 
 
-        // Whether this sensor's temperature readings appear in the ZGraph
+        // Whether this sensor's temperature readings appear in the ZedGraph chart
         public bool PlottingShow = true;
 
 
@@ -160,7 +160,7 @@ namespace TempMonViewer
         #region Aspects
 
         /// <summary>
-        /// Whether this temperature sensors readings appear in the ZGraph
+        /// Whether this temperature sensors readings appear in the ZedGraph chart
         /// </summary>
         public Boolean AspectShowOnPlot
         {
