@@ -191,7 +191,7 @@ namespace Tests
             Sensors Sensors = new Sensors();
             Sensors.Add(ROM, 20, DateTime.Now);
             Sensors.Add(OtherROM, -3.5, DateTime.Now);
-            Sensors.RemoveSensor(ROM);
+            Sensors.ClearMeasurements(ROM);
             Assert.False(Sensors.GetSensor(ROM).AnyData());
             Assert.Equal("--", Sensors.GetSensor(ROM).AspectTemperature);
             Assert.True(Sensors.GetSensor(OtherROM).AnyData());

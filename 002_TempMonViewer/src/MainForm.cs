@@ -137,7 +137,7 @@ namespace TempMonViewer
             SensorData Selected = (Grid.CurrentRow == null) ? null : Grid.CurrentRow.DataBoundItem as SensorData;
             if (Selected != null)
             {
-                Sensors.RemoveSensor(Selected.AspectROM);
+                Sensors.ClearMeasurements(Selected.AspectROM);
                 RefreshView();
             }
         }

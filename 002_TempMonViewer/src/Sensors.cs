@@ -415,7 +415,7 @@ namespace TempMonViewer
         /// <summary>
         /// Only clears this sensor's readings and stats; it stays in Data.
         /// </summary>
-        public void RemoveSensor(String ROM)
+        public void ClearMeasurements(String ROM)
         {
             SensorData Sensor = GetSensor(ROM);
             if (Sensor != null)
